@@ -169,9 +169,9 @@ namespace VMware.VSphere.Management.Operations
                 prop => prop.name == "name") as Vim25Api.DynamicProperty).val;
 
             
-            // Guest shutdown needs running tools. When there is no guest info at all, the null
-            // check fails and the VM is hard powered off.
-            if (vmView.Summary.Guest?.ToolsStatus == VirtualMachineToolsStatus.toolsOk)
+            // Guest shutdown needs running tools, and force skips it. When there is no guest info
+            // at all, the null check fails and the VM is hard powered off.
+            if (!force && vmView.Summary.Guest?.ToolsStatus == VirtualMachineToolsStatus.toolsOk)
             {
                 // If the tools on the VM are in running state, shutdown the guest otherwise directly power off the VM
                 ShutdownGuest(vmView, hostName, expiryTime);
