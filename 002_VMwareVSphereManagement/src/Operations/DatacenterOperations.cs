@@ -9,6 +9,10 @@ using VMware.Interfaces.Contracts;
 using VMware.Interfaces.Contracts.Generated;
 using VMware.Interfaces.Models;
 using VMware.Interfaces.Operations;
+using ManagedObjectReference = Vim25Api.ManagedObjectReference;
+using LocalizableMessage = Vim25Api.LocalizableMessage;
+using TaskInfo = VMware.Interfaces.Contracts.Generated.TaskInfo;
+using TaskInfoState = VMware.Interfaces.Contracts.Generated.TaskInfoState;
 
 namespace VMware.VSphere.Management.Operations
 {

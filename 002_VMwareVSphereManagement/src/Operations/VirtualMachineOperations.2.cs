@@ -7,7 +7,6 @@ using System.Collections.Generic;
 using System.ServiceModel;
 using VMware.Interfaces.Contracts.Generated;
 using VMware.VSphere.Management.Logger;
-using Vim25Api = VMware.Vim;
 using VMware.VSphere.Management.Common;
 using ModelType = VMware.Interfaces.Models;
 using VMwareOperations = VMware.Interfaces.Operations;

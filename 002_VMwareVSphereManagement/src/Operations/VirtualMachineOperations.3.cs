@@ -13,7 +13,6 @@ namespace VMware.VSphere.Management.Operations
     using VMware.Interfaces.Operations;
     using VMware.VSphere.Management.Common;
     using VMware.VSphere.Management.Logger;
-    using VMware.VSphere.Management.ManagedObjectView;
     using VMware.VSphere.Management.Models;
 
     /// <summary>

@@ -1,15 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using VMware.Interfaces.Common;
 using VMware.Interfaces.Contracts.Generated;
 using VMware.Interfaces.ExceptionHandling;
 using VMware.VSphere.Management.Common;
-using VMware.VSphere.Management.Connection;
 using VMware.VSphere.Management.Logger;
 using VMware.VSphere.Management.Models;
 
-using ManagedObjectReference = VMware.Interfaces.Models.ManagedObjectReference;
 using IVirtualMachine = VMware.Interfaces.Models.IVirtualMachine;
 using InternalManagedObjectReference = Vim25Api.ManagedObjectReference;
 using static VMware.VSphere.Management.Logger.VSphereDiagnostics;

@@ -10,11 +10,15 @@ using VMware.Interfaces.ExceptionHandling;
 using VMware.Interfaces.Models;
 using VMware.Interfaces.Operations;
 using VMware.VSphere.Management.Common;
-using VMware.VSphere.Management.Config;
 using VMware.VSphere.Management.InfraContracts;
 using VMware.VSphere.Management.Logger;
 using VMware.VSphere.Management.Models;
 using Vim25Api;
+using ManagedObjectReference = Vim25Api.ManagedObjectReference;
+using TaskInfo = Vim25Api.TaskInfo;
+using TaskInfoState = Vim25Api.TaskInfoState;
+using VirtualMachineConnectionState = VMware.Interfaces.Contracts.Generated.VirtualMachineConnectionState;
+using VirtualDiskFlatVer2BackingInfo = VMware.Interfaces.Contracts.Generated.VirtualDiskFlatVer2BackingInfo;
 
 namespace VMware.VSphere.Management.Operations
 {

@@ -1,0 +1,9 @@
+namespace VMware.Interfaces.Operations
+{
+    /// <summary>
+    /// Contains Operations on datastores.
+    /// </summary>
+    public interface IDatastoreOperations
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace VMware.Interfaces.Models
+{
+    public interface IFolder : IManagedEntity
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace VMware.Interfaces.Models
+{
+    public interface IResourcePool : IManagedEntity
+    {
+        string InHost { get; set; }
+
+        IManagedObjectReference Owner { get; set; }
+    }
+}
