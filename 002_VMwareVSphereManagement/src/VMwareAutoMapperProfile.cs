@@ -141,6 +141,7 @@ namespace VMware.VSphere.Management
                 cfg.CreateMap<VirtualLsiLogicController, VICDIPInterfaces.VirtualLsiLogicController>().IncludeBase<VirtualSCSIController, VICDIPInterfaces.VirtualSCSIController>();
                 cfg.CreateMap<VirtualLsiLogicSASController, VICDIPInterfaces.VirtualLsiLogicSASController>().IncludeBase<VirtualSCSIController, VICDIPInterfaces.VirtualSCSIController>();
                 cfg.CreateMap<VirtualSATAController, VICDIPInterfaces.VirtualSATAController>().IncludeBase<VirtualController, VICDIPInterfaces.VirtualController>();
+                cfg.CreateMap<VirtualAHCIController, VICDIPInterfaces.VirtualAHCIController>().IncludeBase<VirtualSATAController, VICDIPInterfaces.VirtualSATAController>();
                 cfg.CreateMap<VirtualIDEController, VICDIPInterfaces.VirtualIDEController>().IncludeBase<VirtualController, VICDIPInterfaces.VirtualController>();
                 cfg.CreateMap<VirtualSIOController, VICDIPInterfaces.VirtualSIOController>().IncludeBase<VirtualController, VICDIPInterfaces.VirtualController>();
                 cfg.CreateMap<VirtualDisk, VICDIPInterfaces.VirtualDisk>().IncludeBase<VirtualDevice, VICDIPInterfaces.VirtualDevice>();

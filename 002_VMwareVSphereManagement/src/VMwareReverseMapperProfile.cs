@@ -146,6 +146,7 @@ namespace VMware.VSphere.Management
         cfg.CreateMap<VirtualLsiLogicController, VmodlTypes.VirtualLsiLogicController>(MemberList.Destination).IncludeBase<VirtualSCSIController, VmodlTypes.VirtualSCSIController>();
         cfg.CreateMap<VirtualLsiLogicSASController, VmodlTypes.VirtualLsiLogicSASController>(MemberList.Destination).IncludeBase<VirtualSCSIController, VmodlTypes.VirtualSCSIController>();
         cfg.CreateMap<VirtualSATAController, VmodlTypes.VirtualSATAController>(MemberList.Destination).IncludeBase<VirtualController, VmodlTypes.VirtualController>();
+        cfg.CreateMap<VirtualAHCIController, VmodlTypes.VirtualAHCIController>(MemberList.Destination).IncludeBase<VirtualSATAController, VmodlTypes.VirtualSATAController>();
         cfg.CreateMap<VirtualIDEController, VmodlTypes.VirtualIDEController>(MemberList.Destination).IncludeBase<VirtualController, VmodlTypes.VirtualController>();
         cfg.CreateMap<VirtualSIOController, VmodlTypes.VirtualSIOController>(MemberList.Destination).IncludeBase<VirtualController, VmodlTypes.VirtualController>();
 

@@ -60,6 +60,10 @@ namespace Vim25Api
     {
     }
 
+    public partial class VirtualAHCIController : VirtualSATAController
+    {
+    }
+
     public partial class VirtualIDEController : VirtualController
     {
     }
