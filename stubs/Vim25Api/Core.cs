@@ -100,6 +100,8 @@ namespace Vim25Api
 
     public partial class Permission
     {
+        public ManagedObjectReference entity;
+        public bool propagate;
         public string principal;
         public int roleId;
     }

@@ -183,4 +183,8 @@ namespace Vim25Api
         public string switchUuid;
         public string portgroupKey;
     }
+
+    public partial class VirtualPCIController : VirtualController
+    {
+    }
 }

@@ -74,4 +74,14 @@ namespace Vim25Api
     {
         VirtualMachine
     }
+
+    public enum PerfSummaryType
+    {
+        average,
+        maximum,
+        minimum,
+        latest,
+        summation,
+        none
+    }
 }

@@ -44,6 +44,7 @@ namespace Vim25Api
 
     public partial class InvalidArgument : RuntimeFault
     {
+        public string invalidProperty;
     }
 
     public partial class TaskInProgress : VimFault
@@ -124,6 +125,37 @@ namespace Vim25Api
     }
 
     public partial class GuestProcessNotFound : GuestOperationsFault
+    {
+        public long pid;
+    }
+
+    public partial class ManagedObjectNotFound : RuntimeFault
+    {
+        public ManagedObjectReference obj;
+    }
+
+    public partial class InvalidProperty : MethodFault
+    {
+        public string name;
+    }
+
+    public partial class InvalidLogin : VimFault
+    {
+    }
+
+    public partial class InvalidGuestLogin : GuestOperationsFault
+    {
+    }
+
+    public partial class GuestOperationsUnavailable : GuestOperationsFault
+    {
+    }
+
+    public partial class ToolsUnavailable : VimFault
+    {
+    }
+
+    public partial class SnapshotFault : VimFault
     {
     }
 }

@@ -1,5 +1,7 @@
 // Stands in for the vSphere web-service proxy (Vim25Api): the guest information and guest operations data objects.
 
+using System;
+
 namespace Vim25Api
 {
     public partial class GuestInfo
@@ -91,6 +93,7 @@ namespace Vim25Api
 
     public partial class GuestFileAttributes
     {
+        public DateTime? modificationTime;
     }
 
     public partial class GuestPosixFileAttributes : GuestFileAttributes
@@ -99,10 +102,16 @@ namespace Vim25Api
 
     public partial class GuestFileInfo
     {
+        public string path;
+        public string type;
+        public long size;
+        public GuestFileAttributes attributes;
     }
 
     public partial class GuestListFileInfo
     {
+        public GuestFileInfo[] files;
+        public int remaining;
     }
 
     public partial class FileTransferInformation
@@ -114,6 +123,13 @@ namespace Vim25Api
 
     public partial class GuestProcessInfo
     {
+        public string name;
+        public long pid;
+        public string owner;
+        public string cmdLine;
+        public DateTime startTime;
+        public DateTime? endTime;
+        public int? exitCode;
     }
 
     public partial class ListProcessesInGuestResponse

@@ -5,6 +5,10 @@ namespace Vim25Api
 {
     public interface VimPortType
     {
+        ServiceContent RetrieveServiceContent(ManagedObjectReference _this);
+
+        UserSession Login(ManagedObjectReference _this, string userName, string password, string locale);
+
         RetrievePropertiesExResponse RetrievePropertiesEx(RetrievePropertiesExRequest request);
 
         RetrieveResult ContinueRetrievePropertiesEx(ManagedObjectReference _this, string token);

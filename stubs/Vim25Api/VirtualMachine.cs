@@ -5,6 +5,9 @@ namespace Vim25Api
 {
     public partial class VirtualMachineConfigInfo
     {
+        public string name;
+        public string guestId;
+        public bool template;
         public bool changeTrackingEnabled;
         public VirtualMachineConfigInfoDatastoreUrlPair[] datastoreUrl;
         public OptionValue[] extraConfig;
@@ -19,10 +22,15 @@ namespace Vim25Api
 
     public partial class VirtualMachineConfigInfoDatastoreUrlPair
     {
+        public string name;
+        public string url;
     }
 
     public partial class VirtualHardware
     {
+        public int numCPU;
+        public int numCoresPerSocket;
+        public int memoryMB;
         public VirtualDevice[] device;
     }
 
@@ -170,10 +178,15 @@ namespace Vim25Api
 
     public partial class DiskChangeInfo
     {
+        public long startOffset;
+        public long length;
+        public DiskChangeExtent[] changedArea;
     }
 
     public partial class DiskChangeExtent
     {
+        public long start;
+        public long length;
     }
 
     public partial class VirtualMachineConfigSpec

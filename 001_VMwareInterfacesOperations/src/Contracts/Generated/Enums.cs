@@ -64,4 +64,14 @@ namespace VMware.Interfaces.Contracts.Generated
         Success,
         Error
     }
+
+    public enum PerfSummaryType
+    {
+        average,
+        maximum,
+        minimum,
+        latest,
+        summation,
+        none
+    }
 }

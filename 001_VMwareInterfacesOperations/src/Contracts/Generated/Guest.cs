@@ -1,5 +1,7 @@
 // The contract mirrors of the Vim25Api types: the guest information and guest operations data objects.
 
+using System;
+
 namespace VMware.Interfaces.Contracts.Generated
 {
     public class GuestInfo
@@ -91,6 +93,7 @@ namespace VMware.Interfaces.Contracts.Generated
 
     public class GuestFileAttributes
     {
+        public DateTime? ModificationTime { get; set; }
     }
 
     public class GuestPosixFileAttributes : GuestFileAttributes
@@ -99,10 +102,16 @@ namespace VMware.Interfaces.Contracts.Generated
 
     public class GuestFileInfo
     {
+        public string Path { get; set; }
+        public string Type { get; set; }
+        public long Size { get; set; }
+        public GuestFileAttributes Attributes { get; set; }
     }
 
     public class GuestListFileInfo
     {
+        public GuestFileInfo[] Files { get; set; }
+        public int Remaining { get; set; }
     }
 
     public class FileTransferInformation
@@ -114,6 +123,13 @@ namespace VMware.Interfaces.Contracts.Generated
 
     public class GuestProcessInfo
     {
+        public string Name { get; set; }
+        public long Pid { get; set; }
+        public string Owner { get; set; }
+        public string CmdLine { get; set; }
+        public DateTime StartTime { get; set; }
+        public DateTime? EndTime { get; set; }
+        public int? ExitCode { get; set; }
     }
 
     public class ListProcessesInGuestResponse

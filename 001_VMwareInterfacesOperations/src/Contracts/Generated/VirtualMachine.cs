@@ -6,6 +6,9 @@ namespace VMware.Interfaces.Contracts.Generated
 {
     public class VirtualMachineConfigInfo
     {
+        public string Name { get; set; }
+        public string GuestId { get; set; }
+        public bool Template { get; set; }
         public bool ChangeTrackingEnabled { get; set; }
         public VirtualMachineConfigInfoDatastoreUrlPair[] datastoreUrl { get; set; }
         public OptionValue[] ExtraConfig { get; set; }
@@ -20,10 +23,15 @@ namespace VMware.Interfaces.Contracts.Generated
 
     public class VirtualMachineConfigInfoDatastoreUrlPair
     {
+        public string Name { get; set; }
+        public string Url { get; set; }
     }
 
     public class VirtualHardware
     {
+        public int NumCPU { get; set; }
+        public int NumCoresPerSocket { get; set; }
+        public int MemoryMB { get; set; }
         public VirtualDevice[] Device { get; set; }
     }
 
@@ -171,10 +179,15 @@ namespace VMware.Interfaces.Contracts.Generated
 
     public class DiskChangeInfo
     {
+        public long StartOffset { get; set; }
+        public long Length { get; set; }
+        public DiskChangeExtent[] ChangedArea { get; set; }
     }
 
     public class DiskChangeExtent
     {
+        public long Start { get; set; }
+        public long Length { get; set; }
     }
 
     public class VirtualMachineConfigSpec
