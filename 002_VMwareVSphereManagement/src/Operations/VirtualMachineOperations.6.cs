@@ -207,7 +207,7 @@ namespace VMware.VSphere.Management.Operations
                 if (!vmView.Config.Hardware.Device.Any(device => device.Key == controllerKey) && newControllerKeys.Add(controllerKey))
                 {
                     deviceChange.Add(isSata
-                        ? NewSATAControllerSpec(busNumber, disk.ControllerType ?? "VirtualAHCIController", controllerKey)
+                        ? NewSATAControllerSpec(busNumber - 4, disk.ControllerType ?? "VirtualAHCIController", controllerKey)
                         : NewSCSIControllerSpec(busNumber, ParseSharing(disk.ControllerMode), disk.ControllerType ?? "VirtualLsiLogicController", controllerKey));
                 }
 
