@@ -26,7 +26,7 @@ namespace Vim25Api
             MakeGuestEntry(v, path, false, 0, createParentDirectories);
         }
 
-        /// <summary>Records the file the caller will upload (size given) and returns the upload URL for it.</summary>
+        /// <summary>Records the file the caller will upload (size and attributes given) and returns the upload URL for it.</summary>
         public string InitiateFileTransferToGuest(ManagedObjectReference _this, ManagedObjectReference vm, GuestAuthentication auth, string guestFilePath, GuestFileAttributes fileAttributes, long fileSize, bool overwrite)
         {
             var v = GuestVm(_this, vm, auth);
@@ -38,6 +38,11 @@ namespace Vim25Api
             }
 
             MakeGuestEntry(v, path, true, fileSize, false);
+            if (fileAttributes?.modificationTime != null)
+            {
+                v.GuestFiles[path].Modified = fileAttributes.modificationTime.Value;
+            }
+
             return TransferUrl(v, path);
         }
 
