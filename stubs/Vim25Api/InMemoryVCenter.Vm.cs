@@ -44,6 +44,10 @@ namespace Vim25Api
 
             internal Dictionary<string, string[]> GuestIps { get; } = new Dictionary<string, string[]>();
 
+            internal Dictionary<string, bool> GuestDhcp { get; } = new Dictionary<string, bool>();
+
+            internal Dictionary<string, string[]> GuestDns { get; } = new Dictionary<string, string[]>();
+
             internal Dictionary<int, List<string>> Chains { get; set; } = new Dictionary<int, List<string>>();
 
             internal List<string> Unconsolidated { get; } = new List<string>();
@@ -195,6 +199,14 @@ namespace Vim25Api
                     backing = new VirtualEthernetCardNetworkBackingInfo { deviceName = network },
                     connectable = new VirtualDeviceConnectInfo { connected = true, startConnected = true },
                 }).key;
+            }
+
+            /// <summary>How the guest configures the adapter with this MAC address: DHCP on or off, and its DNS servers.</summary>
+            public Vm SetGuestNicConfig(string macAddress, bool dhcp, params string[] dnsServers)
+            {
+                GuestDhcp[macAddress] = dhcp;
+                GuestDns[macAddress] = dnsServers;
+                return this;
             }
 
             /// <summary>Takes a snapshot as CreateSnapshot_Task does (delta disks, current snapshot), without a task.</summary>
@@ -449,6 +461,8 @@ namespace Vim25Api
                         connected = n.connectable?.connected ?? false,
                         deviceConfigId = n.key,
                         ipAddress = GuestIps.TryGetValue(n.macAddress ?? string.Empty, out var ips) ? ips : new string[0],
+                        ipConfig = new NetIpConfigInfo { dhcp = new NetDhcpConfigInfo { ipv4 = new NetDhcpConfigInfoDhcpOptions { enable = GuestDhcp.TryGetValue(n.macAddress ?? string.Empty, out var dhcp) && dhcp } } },
+                        dnsConfig = GuestDns.TryGetValue(n.macAddress ?? string.Empty, out var dns) ? new NetDnsConfigInfo { ipAddress = dns } : null,
                     }).ToArray()
                     : null;
                 return new GuestInfo
