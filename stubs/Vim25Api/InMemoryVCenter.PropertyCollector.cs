@@ -183,7 +183,7 @@ namespace Vim25Api
             return value is ManagedObjectReference r ? new[] { r } : value as IEnumerable<ManagedObjectReference> ?? new ManagedObjectReference[0];
         }
 
-        private static bool IsA(Entity e, string type) => e.Ref.type == type || (type == "ManagedEntity" && e.IsEntity);
+        private static bool IsA(Entity e, string type) => e.Ref.type == type || (type == "ManagedEntity" && e.IsEntity) || (type == "ResourcePool" && e.Ref.type == "VirtualApp");
 
         /// <summary>A deep copy of a data object, as the server would serialize it: the caller never holds the inventory's own objects.</summary>
         internal static T Clone<T>(T value) => (T)CloneObject(value);

@@ -352,6 +352,7 @@ namespace Vim25Api
             }
 
             vm.Runtime.question = null;
+            vm.Answer = answerChoice;
             vm.SetPowerState(VirtualMachinePowerState.poweredOn);
             if (vm.WaitingTask != null)
             {

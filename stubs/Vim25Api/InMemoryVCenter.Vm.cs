@@ -34,6 +34,9 @@ namespace Vim25Api
             /// <summary>Whether MountToolsInstaller has mounted the tools installer.</summary>
             public bool ToolsInstallerMounted { get; internal set; }
 
+            /// <summary>The choice key that AnswerVM gave to the VM's last question.</summary>
+            public string Answer { get; internal set; }
+
             internal Host Host { get; set; }
 
             internal Entity Pool { get; set; }
@@ -137,13 +140,16 @@ namespace Vim25Api
             }
 
             /// <summary>A question that the next power-on raises; the power-on task runs until AnswerVM answers it.</summary>
-            public Vm SetQuestion(string id, string text, params string[] choices)
+            public Vm SetQuestion(string id, string text, params string[] choices) => SetQuestion(id, text, 0, choices);
+
+            /// <summary>A question whose default is the choice at defaultIndex; the choice keys are "0", "1", ...</summary>
+            public Vm SetQuestion(string id, string text, int defaultIndex, params string[] choices)
             {
                 PendingQuestion = new VirtualMachineQuestionInfo
                 {
                     id = id,
                     text = text,
-                    choice = new ChoiceOption { defaultIndex = 0, choiceInfo = choices.Select((c, i) => new ElementDescription { key = i.ToString(), label = c, summary = c }).ToArray() },
+                    choice = new ChoiceOption { defaultIndex = defaultIndex, choiceInfo = choices.Select((c, i) => new ElementDescription { key = i.ToString(), label = c, summary = c }).ToArray() },
                 };
                 return this;
             }
@@ -433,7 +439,8 @@ namespace Vim25Api
                     "capability", new VirtualMachineCapability { changeTrackingSupported = string.CompareOrdinal(Config.version, "vmx-07") >= 0 },
                     "layout", new VirtualMachineFileLayout { disk = Disks().Select(d => new VirtualMachineFileLayoutDiskLayout { key = d.key, diskFile = Chain(d).ToArray() }).ToArray() },
                     "layoutEx", null,
-                    "parentVApp", null,
+                    "parent", Parent?.Ref.type == "VirtualApp" ? null : Parent?.Ref,
+                    "parentVApp", Parent?.Ref.type == "VirtualApp" ? Parent.Ref : null,
                     "snapshot", Roots.Count == 0 ? null : new VirtualMachineSnapshotInfo { currentSnapshot = Current?.Ref, rootSnapshotList = Roots.Select(s => s.Tree()).ToArray() });
             }
 

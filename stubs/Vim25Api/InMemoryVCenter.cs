@@ -26,7 +26,7 @@ namespace Vim25Api
     /// </code>
     /// Inventory API: AddDatacenter(name, folder), AddFolder(parent, name), AddHost(dc, name, version,
     /// powerState, maintenanceMode, cpuModel, cpuPackages, cpuCores, folder), AddResourcePool(parent, name),
-    /// AddDatastore(dc, name, capacityGB), AddVm(host, name, instanceUuid, datastore, folder, pool) (see
+    /// AddVApp(host, name), AddDatastore(dc, name, capacityGB), AddVm(host, name, instanceUuid, datastore, folder, pool) (see
     /// <see cref="Vm"/> for its devices, snapshots, question and guest), AddUser(name, password),
     /// AddRole(id, name, privileges), AddPermission(entity, principal, roleId, propagate),
     /// AddPerfCounter(...), AddPerfInterval(...), AddPerfSample(...). <see cref="Files"/> holds the
@@ -130,6 +130,9 @@ namespace Vim25Api
             return Pool(name, parent, parent.Owner).Ref;
         }
 
+        /// <summary>Adds a vApp (a resource pool that holds VMs) under the host's root pool; a VM added with it as its pool sits in it, with no parent but the vApp as parentVApp.</summary>
+        public ManagedObjectReference AddVApp(Host host, string name) => Pool(name, host.Pool, host.Parent, "VirtualApp").Ref;
+
         /// <summary>Adds a datastore to the datacenter, mounted on its hosts; its free space is its capacity less the disks on it.</summary>
         public Datastore AddDatastore(Datacenter dc, string name, long capacityGB = 1024)
         {
@@ -144,7 +147,8 @@ namespace Vim25Api
         public Vm AddVm(Host host, string name, string instanceUuid = null, string datastore = null, ManagedObjectReference folder = null, ManagedObjectReference pool = null)
         {
             datastore = datastore ?? host.Dc.Datastores().FirstOrDefault()?.Name ?? AddDatastore(host.Dc, "datastore1").Name;
-            var vm = Register(new Vm(this, "vm-" + ++seq, host, pool == null ? host.Pool : Get(pool)), name, folder == null ? host.Dc.VmFolderEntity : Get(folder));
+            var rp = pool == null ? host.Pool : Get(pool);
+            var vm = Register(new Vm(this, "vm-" + ++seq, host, rp), name, rp.Ref.type == "VirtualApp" ? rp : folder == null ? host.Dc.VmFolderEntity : Get(folder));
             vm.Init(instanceUuid ?? NewUuid(), $"[{datastore}] {name}/{name}.vmx");
             return vm;
         }
@@ -209,7 +213,10 @@ namespace Vim25Api
                 if (IsEntity)
                 {
                     p["name"] = Name;
-                    p["parent"] = Parent?.Ref;
+                    if (!p.ContainsKey("parent"))
+                    {
+                        p["parent"] = Parent?.Ref;
+                    }
                 }
 
                 return p;
@@ -364,10 +371,10 @@ namespace Vim25Api
             return f;
         }
 
-        private Entity Pool(string name, Entity parent, Entity owner)
+        private Entity Pool(string name, Entity parent, Entity owner, string type = "ResourcePool")
         {
-            var pool = Register(new Entity(this, "ResourcePool", "resgroup-" + ++seq) { Owner = owner }, name, parent);
-            pool.Props = () => P("owner", owner.Ref, "resourcePool", Refs(pool.Children), "vm", Refs(objects.Values.OfType<Vm>().Where(v => v.Pool == pool)));
+            var pool = Register(new Entity(this, type, (type == "VirtualApp" ? "resgroup-v" : "resgroup-") + ++seq) { Owner = owner }, name, parent);
+            pool.Props = () => P("owner", owner.Ref, "resourcePool", Refs(pool.Children.Where(c => !(c is Vm))), "vm", Refs(objects.Values.OfType<Vm>().Where(v => v.Pool == pool)));
             return pool;
         }
 
