@@ -1,0 +1,76 @@
+using System.Linq;
+using Vim25Api;
+using VMware.Interfaces.Models;
+using VMware.VSphere.Management.Models;
+using Xunit;
+using TaskState = VMware.Interfaces.Contracts.Generated.TaskInfoState;
+
+namespace VMware.VSphere.Management.Tests
+{
+    /// <summary>Job 11: reading, enumerating and describing tasks.</summary>
+    public class TaskTests
+    {
+        private readonly Lab lab = new Lab();
+        private readonly InMemoryVCenter.Vm vm1;
+        private readonly IVirtualMachine view;
+
+        // vm1 has 55 consolidations and two upgrades (the second fails: AlreadyUpgraded); vm2, in a
+        // folder of DC1, has one consolidation, and so has a VM of DC2.
+        public TaskTests()
+        {
+            vm1 = lab.VCenter.AddVm(lab.Host, "vm1");
+            var vm2 = lab.VCenter.AddVm(lab.Host, "vm2", folder: lab.VCenter.AddFolder(lab.Datacenter.VmFolder, "team"));
+            var remote = lab.VCenter.AddVm(lab.VCenter.AddHost(lab.VCenter.AddDatacenter("DC2"), "esx2"), "vm3");
+            for (int i = 0; i < 55; i++)
+            {
+                lab.VCenter.ConsolidateVMDisks_Task(vm1.Ref);
+            }
+
+            lab.VCenter.UpgradeVM_Task(vm1.Ref, null);
+            lab.VCenter.UpgradeVM_Task(vm1.Ref, null);
+            lab.VCenter.ConsolidateVMDisks_Task(vm2.Ref);
+            lab.VCenter.ConsolidateVMDisks_Task(remote.Ref);
+            view = lab.View("vm1");
+        }
+
+        [Fact]
+        public void GetTaskInfoReadsTheTaskWithTheDescriptionSetOnIt()
+        {
+            var task = lab.Vms.ConsolidateVMDisksAsync(view);
+            var info = lab.Vms.GetTaskInfo(task);
+            Assert.Equal(("ConsolidateVMDisks_Task", TaskState.Success, vm1.Ref.Value, "vm1"), (info.Name, info.State, info.Entity.Value, info.EntityName));
+            Assert.Equal(string.Empty, lab.Datacenters.GetTaskInfoDescription(info));
+
+            lab.Datacenters.SetTaskDescription(task, "nightly consolidation");
+            Assert.Equal("nightly consolidation", lab.Datacenters.GetTaskInfoDescription(lab.Vms.GetTaskInfo(task)));
+
+            // A description that the library did not set (another key) is not its description.
+            lab.VCenter.SetTaskDescription(new ManagedObjectReference { type = "Task", Value = task.Value }, new LocalizableMessage { key = "other", message = "set elsewhere" });
+            Assert.Equal(string.Empty, lab.Datacenters.GetTaskInfoDescription(lab.Vms.GetTaskInfo(task)));
+        }
+
+        [Theory]
+        [InlineData("vm1", false, null, 57)]
+        [InlineData("vm1", false, TaskState.Error, 1)]
+        [InlineData("DC1", true, null, 58)]
+        [InlineData("DC1", false, null, 0)]
+        public void EnumeratesTheTasksOfAVmOrDatacenterInTheGivenStatesPastAPageOf50(string entity, bool recursive, TaskState? state, int count)
+        {
+            var states = state == null ? new TaskState[0] : new[] { state.Value };
+            var tasks = entity == "vm1"
+                ? lab.Vms.EnumerateTasks(view, states.ToList())
+                : lab.Datacenters.EnumerateTasks(lab.Datacenters.GetDataCenterView(entity).MoRef, states.ToList(), recursive);
+
+            Assert.Equal(count, tasks.Select(t => t.Key).Distinct().Count());
+            Assert.All(tasks, t => Assert.True(state == null || t.State == state));
+        }
+
+        [Fact]
+        public void GetTaskStateReadsTheStateOfTheTask()
+        {
+            Assert.Equal(TaskState.Success, lab.Datacenters.GetTaskState(lab.Vms.ConsolidateVMDisksAsync(view)));
+            // vm1 is already upgraded, so another upgrade fails.
+            Assert.Equal(TaskState.Error, lab.Datacenters.GetTaskState(new VSphereManagedObjectReference(lab.VCenter.UpgradeVM_Task(vm1.Ref, null))));
+        }
+    }
+}
