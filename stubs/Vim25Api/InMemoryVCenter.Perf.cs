@@ -167,7 +167,14 @@ namespace Vim25Api
                 throw Fault(new InvalidArgument { invalidProperty = "sessionId" }, $"No session '{request.sessionId}'.");
             }
 
-            bool Mine(Permission p) => string.Equals(p.principal, session.userName, StringComparison.OrdinalIgnoreCase);
+            var held = HeldPrivileges(e);
+            return new HasPrivilegeOnEntityResponse { returnval = (request.privId ?? new string[0]).Select(held.Contains).ToArray() };
+        }
+
+        /// <summary>The privileges the session's user holds on the entity, from its permissions on the nearest level that has any.</summary>
+        private HashSet<string> HeldPrivileges(Entity e)
+        {
+            bool Mine(Permission p) => string.Equals(p.principal, session?.userName, StringComparison.OrdinalIgnoreCase);
             var held = new HashSet<string>();
             for (var level = e; level != null; level = level.Parent)
             {
@@ -179,7 +186,26 @@ namespace Vim25Api
                 }
             }
 
-            return new HasPrivilegeOnEntityResponse { returnval = (request.privId ?? new string[0]).Select(held.Contains).ToArray() };
+            return held;
+        }
+
+        /// <summary>
+        /// Once any permission is laid out, a call needs each of its privileges held by the session's user
+        /// on the entity, else it fails with NoPermission; before that, every call is allowed.
+        /// </summary>
+        private void CheckPrivileges(Entity e, IEnumerable<string> privileges)
+        {
+            if (objects.Values.All(o => o.Permissions.Count == 0))
+            {
+                return;
+            }
+
+            var held = HeldPrivileges(e);
+            var missing = privileges.FirstOrDefault(p => !held.Contains(p));
+            if (missing != null)
+            {
+                throw Fault(new NoPermission(), $"Permission to perform this operation was denied. Required privilege '{missing}' on managed object '{e.Name}'.");
+            }
         }
 
         // ------------------------------------------------------------------ virtual disks

@@ -149,6 +149,7 @@ namespace Vim25Api
         public ManagedObjectReference ReconfigVM_Task(ManagedObjectReference _this, VirtualMachineConfigSpec spec)
         {
             var vm = Get<Vm>(_this);
+            CheckPrivileges(vm, ReconfigurePrivileges(spec));
             return RunTask(vm, "ReconfigVM_Task", "VirtualMachine.reconfigure", _ =>
             {
                 var config = Clone(vm.Config);
@@ -256,6 +257,26 @@ namespace Vim25Api
                 vm.VmFiles.snapshotDirectory = f.snapshotDirectory ?? vm.VmFiles.snapshotDirectory;
                 vm.VmFiles.suspendDirectory = f.suspendDirectory ?? vm.VmFiles.suspendDirectory;
             }
+        }
+
+        /// <summary>The privileges a reconfigure needs: one for each kind of change the spec makes.</summary>
+        private static IEnumerable<string> ReconfigurePrivileges(VirtualMachineConfigSpec spec)
+        {
+            var changes = new List<string>();
+            foreach (var change in spec.deviceChange ?? new VirtualDeviceConfigSpec[0])
+            {
+                changes.Add(change.operation == VirtualDeviceConfigSpecOperation.edit ? "EditDevice"
+                    : !(change.device is VirtualDisk) ? "AddRemoveDevice"
+                    : change.operation == VirtualDeviceConfigSpecOperation.remove ? "RemoveDisk"
+                    : change.fileOperation == VirtualDeviceConfigSpecFileOperation.create ? "AddNewDisk" : "AddExistingDisk");
+            }
+
+            changes.Add(string.IsNullOrEmpty(spec.name) ? null : "Rename");
+            changes.Add(spec.numCPUs == null && spec.numCoresPerSocket == null ? null : "CPUCount");
+            changes.Add(spec.memoryMB == null ? null : "Memory");
+            changes.Add(spec.extraConfig == null || spec.extraConfig.Length == 0 ? null : "AdvancedConfig");
+            changes.Add(string.IsNullOrEmpty(spec.guestId) && spec.files == null ? null : "Settings");
+            return changes.Where(c => c != null).Distinct().Select(c => "VirtualMachine.Config." + c);
         }
 
         /// <summary>Creates the disk's file (FileAlreadyExists when it is there) or checks that the file it names exists (InvalidDeviceBacking).</summary>

@@ -13,7 +13,8 @@ namespace Vim25Api
         /// <summary>
         /// A virtual machine, and the handle that lays it out. A new VM has "[ds] name/name.vmx", config
         /// version "vmx-13", 1 CPU, 1024 MB, is powered off, connected, without tools, and has a PCI
-        /// controller (key 100), IDE controllers 200 and 201 and an LSI Logic SCSI controller 1000 on bus 0.
+        /// controller (key 100), IDE controllers 200 and 201, an SIO controller 400 (for floppy drives)
+        /// and an LSI Logic SCSI controller 1000 on bus 0.
         /// The Set* methods return the VM for chaining; the Add* device methods return the new device key.
         /// </summary>
         public class Vm : Entity
@@ -71,7 +72,7 @@ namespace Vim25Api
             internal string Folder => VmFiles.vmPathName.Substring(0, VmFiles.vmPathName.LastIndexOf('/') + 1);
 
             /// <summary>The VM's .vmx path and its log, snapshot and suspend directories.</summary>
-            internal VirtualMachineFileInfo VmFiles { get; set; }
+            public VirtualMachineFileInfo VmFiles { get; internal set; }
 
             // ------------------------------------------------------------ layout API
 
@@ -173,6 +174,16 @@ namespace Vim25Api
                 return disk.key;
             }
 
+            public int AddFloppy()
+            {
+                return Attach(new VirtualFloppy
+                {
+                    controllerKey = 400,
+                    backing = new VirtualFloppyRemoteDeviceBackingInfo { deviceName = string.Empty },
+                    connectable = new VirtualDeviceConnectInfo { allowGuestControl = true },
+                }).key;
+            }
+
             public int AddCdrom(int controllerKey = 200)
             {
                 return Attach(new VirtualCdrom
@@ -264,6 +275,7 @@ namespace Vim25Api
                 Attach(new VirtualPCIController { key = 100, busNumber = 0 });
                 Attach(new VirtualIDEController { key = 200, busNumber = 0 });
                 Attach(new VirtualIDEController { key = 201, busNumber = 1 });
+                Attach(new VirtualSIOController { key = 400, busNumber = 0 });
                 AddScsiController(0);
             }
 
@@ -353,7 +365,8 @@ namespace Vim25Api
                 var merged = (Config.extraConfig ?? new OptionValue[0]).ToList();
                 foreach (var o in options ?? new OptionValue[0])
                 {
-                    merged.RemoveAll(x => x.key == o.key);
+                    // Option keys, as in the .vmx file, ignore case.
+                    merged.RemoveAll(x => string.Equals(x.key, o.key, StringComparison.OrdinalIgnoreCase));
                     if (!string.IsNullOrEmpty(o.value as string))
                     {
                         merged.Add(Clone(o));
@@ -390,6 +403,7 @@ namespace Vim25Api
                     case VirtualSATAController c: return "SATA controller " + c.busNumber;
                     case VirtualIDEController c: return "IDE " + c.busNumber;
                     case VirtualPCIController c: return "PCI controller " + c.busNumber;
+                    case VirtualSIOController c: return "SIO controller " + c.busNumber;
                     case VirtualDisk _: return "Hard disk " + Nth<VirtualDisk>();
                     case VirtualCdrom _: return "CD/DVD drive " + Nth<VirtualCdrom>();
                     case VirtualEthernetCard _: return "Network adapter " + Nth<VirtualEthernetCard>();

@@ -18,7 +18,7 @@ namespace Vim25Api
     /// var dc = vc.AddDatacenter("DC1");                        // with vm, host, datastore and network folders
     /// var ds = vc.AddDatastore(dc, "datastore1", capacityGB: 500);
     /// var host = vc.AddHost(dc, "esx1", version: "7.0.3");    // a ComputeResource with a root ResourcePool
-    /// var vm = vc.AddVm(host, "vm1");                          // "[datastore1] vm1/vm1.vmx", vmx-13, off, PCI 100, IDE 200/201, LSI SCSI 1000
+    /// var vm = vc.AddVm(host, "vm1");                          // "[datastore1] vm1/vm1.vmx", vmx-13, off, PCI 100, IDE 200/201, SIO 400, LSI SCSI 1000
     /// int disk = vm.AddDisk(16 * 1024 * 1024);                 // "[datastore1] vm1/vm1.vmdk" on SCSI 1000, key 2000
     /// vm.SetGuestOs("windows9Server64Guest").SetTools(VirtualMachineToolsStatus.toolsOk).SetGuestHostName("vm1.corp").AddNic("VM Network", "00:50:56:00:00:01", "10.0.0.5");
     /// var content = vc.RetrieveServiceContent(new ManagedObjectReference { type = "ServiceInstance", Value = "ServiceInstance" });
@@ -32,6 +32,8 @@ namespace Vim25Api
     /// AddPerfCounter(...), AddPerfInterval(...), AddPerfSample(...). <see cref="Files"/> holds the
     /// datastore files ("[ds] dir/file" to a disk uuid, "" for other files). Every handle exposes its
     /// ManagedObjectReference as Ref. Tasks complete at once, except a power-on that raises a question.
+    /// Once any permission is laid out, ReconfigVM_Task needs the VirtualMachine.Config.* privileges of
+    /// its changes on the VM (NoPermission otherwise); before that, every call is allowed.
     /// The stand-in is not thread-safe: use one instance per test.
     /// </summary>
     public partial class InMemoryVCenter : VimPortType
