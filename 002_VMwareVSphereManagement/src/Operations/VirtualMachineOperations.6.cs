@@ -176,8 +176,10 @@ namespace VMware.VSphere.Management.Operations
         /// <summary>
         /// Creates on the VM the disks of the source, in the VM's folder on the given datastore, at
         /// the source's slots, adding any controller the VM lacks. A disk whose file the master
-        /// target or the VM already holds is reused. Cluster disks are eager zeroed thick, as a
-        /// shared bus requires. The result is keyed by the source disk name.
+        /// target or the VM already holds is reused. Source disks of the same file name (on other
+        /// datastores or folders) get the numbered _BrimeDor_NC_ suffix that CompareVmdk drops.
+        /// Cluster disks are eager zeroed thick, as a shared bus requires. The result is keyed by
+        /// the source disk name.
         /// </summary>
         public void ConfigureDisks(VmConfigureDiskInfo sourceHost, IVirtualMachine vmView, IVirtualMachine mtView, bool isCluster, out Dictionary<string, CreatedDiskData> createdDisks)
         {
@@ -185,12 +187,20 @@ namespace VMware.VSphere.Management.Operations
             var deviceChange = new List<VirtualDeviceConfigSpec>();
             var newDiskFiles = new Dictionary<string, DiskData>();
             var newControllerKeys = new HashSet<int>();
+            var fileNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             string vmFolder = $"[{sourceHost.datastore_name}] {vmView.Name}/";
             int newKey = -100;
 
             foreach (var disk in sourceHost.disks)
             {
-                string fileName = vmFolder + disk.DiskName.Substring(disk.DiskName.LastIndexOf('/') + 1);
+                string diskFile = disk.DiskName.Substring(disk.DiskName.LastIndexOfAny(new[] { '/', ']' }) + 1).Trim();
+                string fileName = vmFolder + diskFile;
+                for (int conflict = 1; !fileNames.Add(fileName); conflict++)
+                {
+                    string stem = diskFile.EndsWith(".vmdk", StringComparison.OrdinalIgnoreCase) ? diskFile.Substring(0, diskFile.Length - ".vmdk".Length) : diskFile;
+                    fileName = $"{vmFolder}{stem}_BrimeDor_NC_{conflict}.vmdk";
+                }
+
                 var existingDisk = FindDiskByFileName(mtView, fileName) ?? FindDiskByFileName(vmView, fileName);
                 if (existingDisk != null)
                 {
@@ -299,8 +309,8 @@ namespace VMware.VSphere.Management.Operations
 
         /// <summary>
         /// Detaches, in one reconfigure, the VM's disks that are not in the protected list; the
-        /// files stay. Disks match by UUID when any protected disk has one, else by file name, as
-        /// CompareVmdk matches them.
+        /// files stay. Disks match by UUID when any protected disk has one, else by file name (of
+        /// the base disk when the VM has snapshots), as CompareVmdk matches them.
         /// </summary>
         public void RemoveUnprotectedDisks(List<DiskInfo> disksInfo, IVirtualMachine vmView)
         {
@@ -311,7 +321,7 @@ namespace VMware.VSphere.Management.Operations
             var deviceChange = vmView.Config.Hardware.Device.OfType<VirtualDisk>()
                 .Where(disk => uuidComparison
                     ? !protectedUuids.Contains(GetDiskUuid(disk) ?? string.Empty)
-                    : !protectedNames.Contains(DiskFileName(((VirtualDeviceFileBackingInfo)disk.Backing).FileName)))
+                    : !protectedNames.Contains(DiskFileName(BaseDiskFileName(vmView, disk))))
                 .Select(disk => new VirtualDeviceConfigSpec { Operation = VirtualDeviceConfigSpecOperation.remove, Device = disk })
                 .ToList<VirtualDeviceConfigSpec>();
 
@@ -736,6 +746,17 @@ namespace VMware.VSphere.Management.Operations
         {
             return vmView.Config.Hardware.Device.OfType<VirtualDisk>()
                 .FirstOrDefault(disk => string.Equals((disk.Backing as VirtualDeviceFileBackingInfo)?.FileName, fileName, StringComparison.OrdinalIgnoreCase));
+        }
+
+        /// <summary>
+        /// The disk's file; with snapshots, the base disk that the layout lists first rather than
+        /// the delta the backing names, as FindDiskDetails reads it.
+        /// </summary>
+        private static string BaseDiskFileName(IVirtualMachine vmView, VirtualDisk disk)
+        {
+            var fileName = ((VirtualDeviceFileBackingInfo)disk.Backing).FileName;
+            var layout = vmView.Snapshot == null ? null : vmView.Layout?.Disk?.FirstOrDefault(diskLayout => diskLayout.Key == disk.Key);
+            return layout?.DiskFile?.FirstOrDefault() ?? fileName;
         }
 
         private static CreatedDiskData ToCreatedDiskData(VirtualDisk disk, string scsiId)
