@@ -38,7 +38,7 @@ namespace VMware.VSphere.Management.Tests
             Assert.Equal(("web01", "esx2", "6.7.0", "poweredOn", true), (info.DisplayName, info.VSphereHostName, info.HostVersion, info.HostPowerState, info.HostInMaintenanceMode));
             Assert.Equal(("AMD EPYC 7302", (short)1, (short)8), (info.HostCpuInfo.ModelName, info.HostCpuInfo.NumSockets, info.HostCpuInfo.TotalNumCores));
             Assert.Equal(("DC1", lab.Datacenter.Ref.Value, "datastore1", "web01/"), (info.DataCenterName, info.DataCenterRefId, info.DataStore, info.FolderPath));
-            Assert.Equal((2, 1, 0, false, "no"), (info.SnapshotCount, info.IdeCount, info.FloppyCount, info.Rdm, info.Cluster));
+            Assert.Equal((2, 1, 1, false, "no"), (info.SnapshotCount, info.IdeCount, info.FloppyCount, info.Rdm, info.Cluster));
             Assert.Equal(new[] { "fe80::1", "10.0.0.5", "10.0.1.5" }, info.IpAddresses);
 
             var disk = Assert.Single(info.DiskData);
