@@ -1,7 +1,10 @@
 using System.Linq;
+using System.Runtime.Remoting.Messaging;
+using System.Runtime.Remoting.Proxies;
 using Vim25Api;
 using VMware.Interfaces.Models;
 using VMware.VSphere.Management.Models;
+using VMware.VSphere.Management.Operations;
 using Xunit;
 using TaskState = VMware.Interfaces.Contracts.Generated.TaskInfoState;
 
@@ -71,6 +74,40 @@ namespace VMware.VSphere.Management.Tests
             Assert.Equal(TaskState.Success, lab.Datacenters.GetTaskState(lab.Vms.ConsolidateVMDisksAsync(view)));
             // vm1 is already upgraded, so another upgrade fails.
             Assert.Equal(TaskState.Error, lab.Datacenters.GetTaskState(new VSphereManagedObjectReference(lab.VCenter.UpgradeVM_Task(vm1.Ref, null))));
+
+            // A server that returns the task without its info: the failed upgrade then reads as Success.
+            var withoutInfo = (VimPortType)new TaskInfoLeftOut(lab.VCenter).GetTransparentProxy();
+            var failedTask = new VSphereManagedObjectReference(lab.VCenter.UpgradeVM_Task(vm1.Ref, null));
+            Assert.Equal(TaskState.Success, new DatacenterOperations(withoutInfo, lab.Content).GetTaskState(failedTask));
+        }
+
+        /// <summary>
+        /// The service, answering property reads with the objects only, as a server does for a task
+        /// whose info it no longer holds.
+        /// </summary>
+        private sealed class TaskInfoLeftOut : RealProxy
+        {
+            private readonly VimPortType target;
+
+            public TaskInfoLeftOut(VimPortType target) : base(typeof(VimPortType))
+            {
+                this.target = target;
+            }
+
+            public override IMessage Invoke(IMessage msg)
+            {
+                var call = (IMethodCallMessage)msg;
+                var result = call.MethodBase.Invoke(target, call.Args);
+                if (result is RetrievePropertiesExResponse response)
+                {
+                    foreach (var content in response.returnval.objects)
+                    {
+                        content.propSet = null;
+                    }
+                }
+
+                return new ReturnMessage(result, null, 0, call.LogicalCallContext, call);
+            }
         }
     }
 }
