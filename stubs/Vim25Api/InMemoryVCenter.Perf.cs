@@ -244,11 +244,13 @@ namespace Vim25Api
         /// <summary>
         /// The changed areas of a disk (of the VM, or as of the snapshot) from startOffset to its end: all
         /// recorded areas for changeId "*", else those recorded after the last area labelled changeId.
+        /// With a snapshot, only the areas recorded up to that snapshot count.
         /// </summary>
         public DiskChangeInfo QueryChangedDiskAreas(ManagedObjectReference _this, ManagedObjectReference snapshot, int deviceKey, long startOffset, string changeId)
         {
             var vm = Get<Vm>(_this);
-            var config = snapshot == null ? vm.Config : Get<Snap>(snapshot).Config;
+            var snap = snapshot == null ? null : Get<Snap>(snapshot);
+            var config = snap?.Config ?? vm.Config;
             if (!config.changeTrackingEnabled)
             {
                 throw Fault(new NotSupported(), "Changed block tracking is not enabled on the virtual machine.");
@@ -261,7 +263,7 @@ namespace Vim25Api
                 throw Fault(new InvalidArgument { invalidProperty = "startOffset" }, $"A specified parameter was not correct: startOffset {startOffset}");
             }
 
-            var areas = vm.Changes.Where(c => c.Disk == deviceKey).ToList();
+            var areas = vm.Changes.Take(snap?.ChangeCount ?? vm.Changes.Count).Where(c => c.Disk == deviceKey).ToList();
             if (changeId != "*")
             {
                 var last = areas.FindLastIndex(c => c.ChangeId == changeId);

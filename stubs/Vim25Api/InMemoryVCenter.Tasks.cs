@@ -291,6 +291,11 @@ namespace Vim25Api
                     b.fileName = FreeDiskName(vm, DatastoreName(b.fileName?.Trim()) ?? DatastoreName(vm.VmFiles.vmPathName));
                 }
 
+                if (vm.Host.Dc.Datastores().All(ds => ds.Name != DatastoreName(b.fileName)))
+                {
+                    throw Fault(new InvalidDatastore(), $"The datastore of '{b.fileName}' is not valid here.");
+                }
+
                 if (Files.ContainsKey(b.fileName))
                 {
                     throw Fault(new FileAlreadyExists { file = b.fileName }, $"Cannot complete the operation because the file or folder {b.fileName} already exists");
@@ -485,6 +490,7 @@ namespace Vim25Api
                 Config = Clone(vm.Config),
                 Chains = vm.Disks().ToDictionary(d => d.key, d => vm.Chain(d).ToList()),
                 ParentSnap = vm.Current,
+                ChangeCount = vm.Changes.Count,
             };
             objects[s.Ref.Value] = s;
             (vm.Current?.Kids ?? vm.Roots).Add(s);
@@ -493,9 +499,10 @@ namespace Vim25Api
             return s;
         }
 
+        /// <summary>Puts a delta file on top of each disk; independent disks are left out of snapshots and keep their own file.</summary>
         private void AddDeltas(Vm vm)
         {
-            foreach (var d in vm.Disks())
+            foreach (var d in vm.Disks().Where(d => !IsIndependent(d)))
             {
                 var chain = vm.Chain(d);
                 var stem = chain[0].Substring(0, chain[0].Length - ".vmdk".Length);
@@ -505,6 +512,12 @@ namespace Vim25Api
             }
 
             SyncBackings(vm.Config, vm.Chains);
+        }
+
+        private static bool IsIndependent(VirtualDisk d)
+        {
+            var mode = (d.backing as VirtualDiskFlatVer2BackingInfo)?.diskMode ?? (d.backing as VirtualDiskRawDiskMappingVer1BackingInfo)?.diskMode;
+            return mode != null && mode.StartsWith("independent");
         }
 
         private static void SyncBackings(VirtualMachineConfigInfo config, Dictionary<int, List<string>> chains)
@@ -688,14 +701,36 @@ namespace Vim25Api
         /// <summary>Destroys the entity's children (not the entity): their subtrees go, with the files of the VMs among them.</summary>
         public void DestroyChildren(ManagedObjectReference _this)
         {
+            var doomed = Get(_this).Descendants().ToList();
+            CheckPoweredOff(doomed);
+            Destroy(doomed);
+        }
+
+        /// <summary>Destroys the entity and its subtree, with the files and snapshots of the VMs among them; a powered-on VM is refused.</summary>
+        public ManagedObjectReference Destroy_Task(ManagedObjectReference _this)
+        {
             var e = Get(_this);
-            var on = e.Descendants().OfType<Vm>().FirstOrDefault(v => v.Runtime.powerState != VirtualMachinePowerState.poweredOff);
+            var doomed = new[] { e }.Concat(e.Descendants()).ToList();
+            CheckPoweredOff(doomed);
+            return RunTask(e, "Destroy_Task", e.Ref.type + ".destroy", _ =>
+            {
+                Destroy(doomed);
+                return null;
+            }).Ref;
+        }
+
+        private static void CheckPoweredOff(IEnumerable<Entity> entities)
+        {
+            var on = entities.OfType<Vm>().FirstOrDefault(v => v.Runtime.powerState != VirtualMachinePowerState.poweredOff);
             if (on != null)
             {
                 CheckPower(on, VirtualMachinePowerState.poweredOff);
             }
+        }
 
-            foreach (var child in e.Descendants().ToList())
+        private void Destroy(IEnumerable<Entity> entities)
+        {
+            foreach (var child in entities)
             {
                 if (child is Vm vm)
                 {

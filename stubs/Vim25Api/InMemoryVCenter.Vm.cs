@@ -260,7 +260,8 @@ namespace Vim25Api
 
             /// <summary>
             /// Records an area of a disk written in the change epoch labelled changeId. QueryChangedDiskAreas
-            /// with "*" returns every recorded area; with a label, the areas recorded after its last area.
+            /// with "*" returns every recorded area; with a label, the areas recorded after its last area;
+            /// with a snapshot, only the areas recorded before that snapshot was taken count.
             /// </summary>
             public Vm AddChangedArea(int diskKey, long start, long length, string changeId)
             {
@@ -544,6 +545,9 @@ namespace Vim25Api
             internal VirtualMachineConfigInfo Config { get; set; }
 
             internal Dictionary<int, List<string>> Chains { get; set; }
+
+            /// <summary>How many changed areas the VM had recorded when the snapshot was taken.</summary>
+            internal int ChangeCount { get; set; }
 
             internal IEnumerable<Snap> SelfAndDescendants() => new[] { this }.Concat(Kids.SelectMany(k => k.SelfAndDescendants()));
 

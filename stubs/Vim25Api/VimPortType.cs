@@ -35,6 +35,8 @@ namespace Vim25Api
 
         void DestroyChildren(ManagedObjectReference _this);
 
+        ManagedObjectReference Destroy_Task(ManagedObjectReference _this);
+
         void Reload(ManagedObjectReference _this);
 
         ManagedObjectReference RegisterVM_Task(ManagedObjectReference _this, string path, string name, bool asTemplate, ManagedObjectReference pool, ManagedObjectReference host);

@@ -197,12 +197,21 @@ namespace VMware.VSphere.Management.Tests
         }
 
         [Fact]
-        public void DestroyDestroysTheVmsChildrenAndUnregisterVmTakesItOutOfTheInventory()
+        public void DestroyRemovesAPoweredOffVmWithItsFilesAndUnregisterVmTakesItOutOfTheInventory()
         {
-            var view = lab.View("vm2");
-            view.Destroy(); // DestroyChildren on the VM itself: a VM has no child entities, so it stays
-            Assert.Equal(view.MoRef.Value, lab.View("vm2").MoRef.Value);
+            var vm3 = lab.VCenter.AddVm(lab.Host, "vm3");
+            vm3.AddDisk(1024);
+            vm3.TakeSnapshot("s1");
+            lab.View("vm3").Destroy();
+            Assert.Equal("VirtualMachineNotFoundInDatacenter", Assert.Throws<VMwareClientException>(() => lab.View("vm3")).ErrorCode);
+            Assert.DoesNotContain(lab.VCenter.Files.Keys, f => f.Contains("vm3/"));
 
+            vm1.SetPowerState(VirtualMachinePowerState.poweredOn);
+            Assert.Throws<FaultException<InvalidPowerState>>(() => lab.View("vm1").Destroy());
+            Assert.Equal(vm1.Ref.Value, lab.View("vm1").MoRef.Value);
+            Assert.True(lab.VCenter.Files.ContainsKey(Vm1Path));
+
+            var view = lab.View("vm2");
             view.UnregisterVM();
             Assert.Equal("VirtualMachineNotFoundInDatacenter", Assert.Throws<VMwareClientException>(() => lab.View("vm2")).ErrorCode);
             Assert.True(lab.VCenter.Files.ContainsKey("[datastore1] vm2/vm2.vmx"));

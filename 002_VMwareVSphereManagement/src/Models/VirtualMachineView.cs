@@ -170,12 +170,11 @@ namespace VMware.VSphere.Management.Models
         }
 
         /// <summary>
-        /// DestroyChildren is called on the VM's own reference, not Destroy_Task, so nothing is
-        /// returned to wait on.
+        /// Destroy_Task is called on the VM's own reference; its task is not waited on.
         /// </summary>
         public void Destroy()
         {
-            Service.DestroyChildren(((VSphereManagedObjectReference)this.MoRef).InternalMoRef);
+            Service.Destroy_Task(((VSphereManagedObjectReference)this.MoRef).InternalMoRef);
         }
 
         /// <summary>
