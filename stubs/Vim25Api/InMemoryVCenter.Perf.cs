@@ -97,7 +97,8 @@ namespace Vim25Api
                 });
             }
 
-            return new QueryPerfResponse { returnval = result.ToArray() };
+            // As on the wire, a response with no entries carries no array.
+            return new QueryPerfResponse { returnval = result.Count == 0 ? null : result.ToArray() };
         }
 
         /// <summary>Hosts and VMs have real-time (20 s) statistics; other entities only summaries.</summary>
@@ -120,7 +121,7 @@ namespace Vim25Api
                     && (request.intervalId == null || s.Interval == request.intervalId))
                 .Select(s => new { s.CounterId, s.Instance }).Distinct()
                 .Select(m => new PerfMetricId { counterId = m.CounterId, instance = m.Instance }).ToArray();
-            return new QueryAvailablePerfMetricResponse { returnval = ids };
+            return new QueryAvailablePerfMetricResponse { returnval = ids.Length == 0 ? null : ids };
         }
 
         private class Sample

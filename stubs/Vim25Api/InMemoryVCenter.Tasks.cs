@@ -10,6 +10,7 @@ namespace Vim25Api
 
     public partial class InMemoryVCenter
     {
+        private const int MaxCollectorsPerSession = 32;
         private static readonly object StillRunning = new object();
         private readonly List<TaskEntity> tasks = new List<TaskEntity>();
 
@@ -100,12 +101,25 @@ namespace Vim25Api
                 Get(filter.entity.entity);
             }
 
-            var c = new Collector(this, "session[" + (session?.key ?? "anonymous") + "]task-collector-" + ++seq) { Filter = Clone(filter) ?? new TaskFilterSpec() };
+            // Like the server, a session holds a limited number of history collectors until it
+            // destroys some.
+            var prefix = "session[" + (session?.key ?? "anonymous") + "]";
+            if (objects.Values.OfType<Collector>().Count(x => x.Ref.Value.StartsWith(prefix)) >= MaxCollectorsPerSession)
+            {
+                throw Fault(new InvalidState(), "The session already has " + MaxCollectorsPerSession + " history collectors.");
+            }
+
+            var c = new Collector(this, prefix + "task-collector-" + ++seq) { Filter = Clone(filter) ?? new TaskFilterSpec() };
             objects[c.Ref.Value] = c;
             return c.Ref;
         }
 
-        /// <summary>Reads the collector's next tasks, oldest first; an exhausted collector returns an empty array.</summary>
+        public void DestroyCollector(ManagedObjectReference _this)
+        {
+            objects.Remove(Get<Collector>(_this).Ref.Value);
+        }
+
+        /// <summary>Reads the collector's next tasks, oldest first; an exhausted collector returns no array, as on the wire.</summary>
         public ReadNextTasksResponse ReadNextTasks(ReadNextTasksRequest request)
         {
             var c = Get<Collector>(request._this);
@@ -119,7 +133,7 @@ namespace Vim25Api
                 }
             }
 
-            return new ReadNextTasksResponse { returnval = page.ToArray() };
+            return new ReadNextTasksResponse { returnval = page.Count == 0 ? null : page.ToArray() };
         }
 
         private bool Matches(TaskFilterSpec f, TaskEntity t)
@@ -663,18 +677,18 @@ namespace Vim25Api
                 throw Fault(new InvalidArgument { invalidProperty = "pool" }, "A resource pool or a host is needed to register a virtual machine.");
             }
 
-            if (objects.Values.OfType<Vm>().Any(v => v.VmFiles.vmPathName == path))
-            {
-                throw Fault(new AlreadyExists(), $"The specified key, name, or identifier '{path}' already exists.");
-            }
-
-            if (objects.Values.OfType<Datastore>().All(d => d.Dc != h.Dc || d.Name != DatastoreName(path)))
-            {
-                throw Fault(new InvalidDatastore(), $"The datastore of '{path}' is not valid here.");
-            }
-
             return RunTask(folder, "RegisterVM_Task", "Folder.registerVm", _ =>
             {
+                if (objects.Values.OfType<Vm>().Any(v => v.VmFiles.vmPathName == path))
+                {
+                    throw Fault(new AlreadyExists(), $"The specified key, name, or identifier '{path}' already exists.");
+                }
+
+                if (objects.Values.OfType<Datastore>().All(d => d.Dc != h.Dc || d.Name != DatastoreName(path)))
+                {
+                    throw Fault(new InvalidDatastore(), $"The datastore of '{path}' is not valid here.");
+                }
+
                 if (!Files.ContainsKey(path))
                 {
                     throw Fault(new FileNotFound { file = path }, $"File {path} was not found");

@@ -19,6 +19,8 @@ namespace Vim25Api
 
         ReadNextTasksResponse ReadNextTasks(ReadNextTasksRequest request);
 
+        void DestroyCollector(ManagedObjectReference _this);
+
         void SetTaskDescription(ManagedObjectReference _this, LocalizableMessage description);
 
         RetrieveEntityPermissionsResponse RetrieveEntityPermissions(RetrieveEntityPermissionsRequest request);

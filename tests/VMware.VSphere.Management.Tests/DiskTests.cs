@@ -106,9 +106,9 @@ namespace VMware.VSphere.Management.Tests
         [Theory]
         [InlineData("[other] vm1/vm1.vmdk", Uuid1, null, null, "datastore1")]
         [InlineData("[other] vm1/data.vmdk", "6000c290-0000-0000-0000-0000000000ff", null, null, null)]
-        [InlineData("[other] vm1/vm1_BrimeDor_NC_3.vmdk", null, null, null, " vm1/vm1.vmdk")]
-        [InlineData("[other] vm1.vmdk", null, "vm1", null, " vm1/vm1.vmdk")]
-        [InlineData("[other] dr/vm1/data.vmdk", null, null, "52ab", " 52ab . data.vmdk")]
+        [InlineData("[other] vm1/vm1_BrimeDor_NC_3.vmdk", null, null, null, "datastore1")]
+        [InlineData("[other] vm1.vmdk", null, "vm1", null, "datastore1")]
+        [InlineData("[other] dr/vm1/data.vmdk", null, null, "52ab", "datastore1")]
         public void CompareVmdkFindsTheProtectedDisk(string diskName, string uuid, string drFolder, string vSanFolder, string selected)
         {
             var server = Vm("vm1");
@@ -119,6 +119,15 @@ namespace VMware.VSphere.Management.Tests
 
             Assert.Equal(selected != null, lab.Vms.CompareVmdk(disks, lab.View("vm1"), drFolder, vSanFolder));
             Assert.Equal(selected, disks[0].datastore_selected);
+        }
+
+        [Fact]
+        public void CompareVmdkIsFalseWhenOnlySomeProtectedDisksArePresent()
+        {
+            Vm("vm1").AddDisk(1024, uuid: Uuid1);
+            var disks = new List<DiskInfo> { new DiskInfo { disk_name = "[other] vm1/vm1.vmdk" }, new DiskInfo { disk_name = "[other] vm1/gone.vmdk" } };
+
+            Assert.False(lab.Vms.CompareVmdk(disks, lab.View("vm1"), null, null));
         }
 
         [Fact]

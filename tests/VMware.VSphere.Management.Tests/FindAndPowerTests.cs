@@ -197,6 +197,20 @@ namespace VMware.VSphere.Management.Tests
         }
 
         [Fact]
+        public void RegisterVmMapsTheFaultThatEndsItsTask()
+        {
+            var view = lab.View("vm1");
+            ObjectContent Read(IManagedObjectReference moRef, string[] properties) => VSphereUtilities.GetEntityViewByProperties(((Models.VSphereManagedObjectReference)moRef).InternalMoRef, properties, lab.VCenter, lab.Content);
+            var pool = new Models.ResourcePoolView(lab.VCenter, lab.Content, Read(view.ResourcePool, Models.ResourcePoolView.ResourcePoolProperties));
+            new Models.ResourcePoolView(lab.VCenter, lab.Content, Read(view.ResourcePool, Models.ResourcePoolView.ResourcePoolProperties));
+            Assert.Equal(3, Models.ResourcePoolView.ResourcePoolProperties.Length);
+            var host = new Models.HostSystemView(lab.VCenter, lab.Content, Read(view.Summary.Runtime.Host, Models.HostSystemView.HostProperties));
+
+            // vm1 is registered at that path already: the task ends in AlreadyExists.
+            Assert.Equal(nameof(VMwareClientException.AlreadyExists), Assert.Throws<VMwareClientException>(() => lab.Vms.RegisterVm("copy", Vm1Path, Dc("DC1").VmFolder, pool, host)).ErrorCode);
+        }
+
+        [Fact]
         public void DestroyRemovesAPoweredOffVmWithItsFilesAndUnregisterVmTakesItOutOfTheInventory()
         {
             var vm3 = lab.VCenter.AddVm(lab.Host, "vm3");

@@ -54,6 +54,15 @@ namespace VMware.VSphere.Management.Tests
             Assert.False(UntypedFault("<UnknownThingFault xmlns=\"urn:vim25\"/>").IsMethodFault());
         }
 
+        [Fact]
+        public void AnUntypedFaultWithoutDetailGivesItsMessage()
+        {
+            var faultException = new FaultException(new FaultReason("The session is not authenticated."));
+
+            Assert.False(faultException.IsMethodFault());
+            Assert.Equal("The session is not authenticated.", faultException.GetFaultMessage());
+        }
+
         public static TheoryData<Exception, bool> Exceptions => new TheoryData<Exception, bool>
         {
             { new TimeoutException(), true },

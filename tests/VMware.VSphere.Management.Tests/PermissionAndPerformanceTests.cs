@@ -139,6 +139,12 @@ namespace VMware.VSphere.Management.Tests
             var series = (Contract.PerfMetricIntSeries)Assert.Single(metric.Value);
             Assert.Equal((6, "0"), (series.Id.CounterId, series.Id.Instance));
             Assert.Equal(new long[] { 52, 53 }, series.Value);
+
+            // A time range without samples gives empty lists.
+            query.StartTime = T0.AddHours(1);
+            query.EndTime = T0.AddHours(2);
+            Assert.Empty(performance.GetPerformanceData(new List<Contract.PerfQuerySpec> { query }));
+            Assert.Empty(performance.GetAvailablePerfMetric(vm, T0.AddHours(1), T0.AddHours(2), 20));
         }
 
         [Theory]

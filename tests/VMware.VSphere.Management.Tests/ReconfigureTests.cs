@@ -183,6 +183,24 @@ namespace VMware.VSphere.Management.Tests
             Assert.Equal(new[] { "0:VirtualLsiLogicController", "1:ParaVirtualSCSIController", "2:ParaVirtualSCSIController", "3:ParaVirtualSCSIController" }, controllers);
         }
 
+        [Fact]
+        public void AddSCSIControllersToVMAddsNoneToAnOlderVmThatHasMoreThanItNeeds()
+        {
+            var server = Vm("vm1");
+            server.Config.version = "vmx-04";
+            server.AddNic("VM Network", "00:50:56:00:00:01");
+            server.AddNic("VM Network", "00:50:56:00:00:02");
+            server.AddNic("VM Network", "00:50:56:00:00:03");
+            server.AddScsiController(1);
+            server.AddScsiController(2);
+            var vm = lab.View("vm1");
+
+            lab.Vms.AddSCSIControllersToVM(vm);
+
+            Assert.Equal(0, Reconfigures(lab, vm));
+            Assert.Equal(3, Devices("vm1").OfType<VirtualSCSIController>().Count());
+        }
+
         [Theory]
         [InlineData(false, 0)]
         [InlineData(true, 1)]

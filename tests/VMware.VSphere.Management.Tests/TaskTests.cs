@@ -69,6 +69,16 @@ namespace VMware.VSphere.Management.Tests
         }
 
         [Fact]
+        public void EnumerateTasksLeavesNoCollectorOnTheServer()
+        {
+            // The server holds 32 collectors a session: each call destroys its own.
+            for (int i = 0; i < 40; i++)
+            {
+                Assert.Equal(57, lab.Vms.EnumerateTasks(view, new TaskState[0].ToList()).Count);
+            }
+        }
+
+        [Fact]
         public void GetTaskStateReadsTheStateOfTheTask()
         {
             Assert.Equal(TaskState.Success, lab.Datacenters.GetTaskState(lab.Vms.ConsolidateVMDisksAsync(view)));

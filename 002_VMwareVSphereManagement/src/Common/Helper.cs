@@ -95,9 +95,6 @@ namespace VMware.VSphere.Management.Common
         /// <returns>Exception Message</returns>
         public static string GetFaultMessage(this FaultException faultException)
         {
-            // The detail is read even for typed faults, where only its inner text is used as the
-            // message.
-            XmlElement errorElement = faultException.CreateMessageFault().GetDetail<XmlElement>();
             string message = string.Empty;
             if (!faultException.IsGenericFaultException())
             {
@@ -105,7 +102,9 @@ namespace VMware.VSphere.Management.Common
             }
             else
             {
-                // An empty inner text falls back to the exception message.
+                // The detail is read only for typed faults, where its inner text is the message; an
+                // empty inner text falls back to the exception message.
+                XmlElement errorElement = faultException.CreateMessageFault().GetDetail<XmlElement>();
                 message = string.IsNullOrEmpty(errorElement.InnerText) ? faultException.Message : errorElement.InnerText;
             }
 

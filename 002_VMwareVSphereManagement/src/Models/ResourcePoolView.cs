@@ -19,10 +19,12 @@ namespace VMware.VSphere.Management.Models
         public ResourcePoolView(VimPortType service, ServiceContent serviceContent, ObjectContent resourcepool)
             : base(service, serviceContent, resourcepool)
         {
-            // Each construction appends the base names again, so the static list grows with every
-            // instance, for example 3, then 5, then 7 entries. Membership checks still work, but
-            // ResourcePoolProperties can hold duplicates.
-            ResourcePoolView.resourcePoolProperties = base.GetMappedProperties().Concat(ResourcePoolView.resourcePoolProperties).ToArray();
+            // The base names are merged into the shared static list only when one is missing, so
+            // later constructions find them present and leave the list as it is.
+            if (!base.GetMappedProperties().All(prop => resourcePoolProperties.Contains(prop)))
+            {
+                ResourcePoolView.resourcePoolProperties = base.GetMappedProperties().Concat(ResourcePoolView.resourcePoolProperties).ToArray();
+            }
         }
 
         public string InHost { get; set; }
@@ -35,8 +37,7 @@ namespace VMware.VSphere.Management.Models
         }
 
         /// <summary>
-        /// Runs from the base constructor before the list above is extended, so the first populate
-        /// uses the unextended list.
+        /// Runs from the base constructor, before the constructor body above.
         /// </summary>
         protected override void PopulateView(ObjectContent datacenter)
         {

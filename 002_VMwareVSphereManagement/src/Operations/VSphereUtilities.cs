@@ -477,18 +477,19 @@ namespace VMware.VSphere.Management.Operations
             // Instantiate a Task Filter specification object.
             var taskFilterSpec = GetTaskFilterSpec(service, serviceContent, entityMoRef, taskStates, enumerateRecursively ? TaskFilterSpecRecursionOption.all : TaskFilterSpecRecursionOption.self);
 
+            ManagedObjectReference taskCollectorRef = null;
             try
             {
                 // Create a task collector.
                 
-                var taskCollectorRef = service.CreateCollectorForTasks(serviceContent.taskManager, taskFilterSpec);
+                taskCollectorRef = service.CreateCollectorForTasks(serviceContent.taskManager, taskFilterSpec);
                 // ReadNextTasks returns at most NumberOfTasksToRead tasks per call, and the loop
-                // stops at the first empty page.
+                // stops at the first empty page, which comes back as no array.
                 TaskInfo[] recentTaskInfos = new TaskInfo[0];
                 do
                 {
                     // Enumerate the task according to the specified psage size.
-                    recentTaskInfos = service.ReadNextTasks(new ReadNextTasksRequest(taskCollectorRef, VSphereUtilities.NumberOfTasksToRead)).returnval;
+                    recentTaskInfos = service.ReadNextTasks(new ReadNextTasksRequest(taskCollectorRef, VSphereUtilities.NumberOfTasksToRead)).returnval ?? new TaskInfo[0];
                     tasks.AddRange(recentTaskInfos.ToList());
 
                 } while (recentTaskInfos.Length != 0);
@@ -499,6 +500,14 @@ namespace VMware.VSphere.Management.Operations
             catch (FaultException fe) when (Helper.IsMethodFault(fe))
             {
                 throw new VimException(fe);
+            }
+            finally
+            {
+                // The collector is a server object of the session; it is destroyed once read.
+                if (taskCollectorRef != null)
+                {
+                    service.DestroyCollector(taskCollectorRef);
+                }
             }
         }
 

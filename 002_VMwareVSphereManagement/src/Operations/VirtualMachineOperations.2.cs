@@ -396,7 +396,7 @@ namespace VMware.VSphere.Management.Operations
                 }
             }
 
-            if (expectedCount == 0)
+            if (expectedCount <= 0)
             {
                 VSphereDiagnostics.TraceInformation("SCSI controllers are already added to master target.");
                 return;

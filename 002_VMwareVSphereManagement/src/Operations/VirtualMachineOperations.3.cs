@@ -444,7 +444,7 @@ namespace VMware.VSphere.Management.Operations
             var matchedDisks = new List<string>();
 
             // If any disk has a target UUID, all disks are matched by UUID. Disks without a UUID
-            // are then skipped rather than matched by name.
+            // are then not matched by name, so the result is false.
             foreach (var disk in disksInfo)
             {
                 var diskUuId = disk.target_disk_uuid;
@@ -514,9 +514,8 @@ namespace VMware.VSphere.Management.Operations
                                     var disk1 = vDiskDeviceBacking.FileName;
                                     var disk1Arry = disk1.Split(new[] { "[", "]" }, StringSplitOptions.RemoveEmptyEntries);
                                     VSphereDiagnostics.TraceInformation(VSphereDiagnostics.Tracer(), "Found disk {0} based on uuid.", disk1);
-                                    // With UUID matching, datastore_selected gets the datastore
-                                    // name inside the brackets. Name matching instead stores the
-                                    // path part.
+                                    // datastore_selected gets the datastore name inside the
+                                    // brackets, as with name matching.
                                     disk.datastore_selected = disk1Arry[0];
                                     matchedDisks.Add(diskName);
                                     break;
@@ -569,7 +568,7 @@ namespace VMware.VSphere.Management.Operations
                             VSphereDiagnostics.TraceInformation(VSphereDiagnostics.Tracer(), "Comparing {0} or {1} and {2}", diskArr.Last(), vSanPath, disk1Arry.Last());
                             if (diskArr.Last() == disk1Arry.Last() || vSanPath == disk1Arry.Last())
                             {
-                                disk.datastore_selected = disk1Arry.Last();
+                                disk.datastore_selected = disk1Arry[0];
                                 matchedDisks.Add(diskName);
                                 break;
                             }
@@ -578,8 +577,8 @@ namespace VMware.VSphere.Management.Operations
                 }
             }
 
-            // Returns true if at least one disk matched, not only when all of them did.
-            if (matchedDisks.Count == 0)
+            // Returns true only when every protected disk matched.
+            if (matchedDisks.Count == 0 || matchedDisks.Count < disksInfo.Count)
             {
                 return false;
             }

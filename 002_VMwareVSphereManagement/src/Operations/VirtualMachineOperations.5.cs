@@ -343,11 +343,12 @@ namespace VMware.VSphere.Management.Operations
                     Thread.Sleep(TimeSpan.FromSeconds(2));
                 }
             }
-            catch (FaultException fe) when (Helper.IsMethodFault(fe))
+            catch (Exception e) when (e is VimException || (e is FaultException fe && Helper.IsMethodFault(fe)))
             {
-                var vimException = new VimException(fe);
-                // Each fault type that vSphere can raise from RegisterVM_Task is mapped to its own
-                // client error. Any unmapped fault is rethrown as the VimException itself.
+                var vimException = e as VimException ?? new VimException((FaultException)e);
+                // Each fault type that vSphere can raise from RegisterVM_Task, from the call or
+                // from the task's error, is mapped to its own client error. Any unmapped fault is
+                // rethrown as the VimException itself.
                 if (vimException.MethodFault is AlreadyExists)
                 {
                     throw VMwareClientException.AlreadyExists();

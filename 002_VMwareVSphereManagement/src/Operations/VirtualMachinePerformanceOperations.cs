@@ -90,8 +90,8 @@ namespace VMware.VSphere.Management.Operations
             };
 
             // Only beginTime, endTime and intervalId narrow the query; the call runs without the
-            // retry policy.
-            return service.QueryAvailablePerfMetric(availableMetrics).returnval.ToList().ConvertAll(metricId => VMwareAutoMapperProfile.Mapper.Map<VMware.Interfaces.Contracts.Generated.PerfMetricId>(metricId));
+            // retry policy. A response with no metrics gives an empty list.
+            return (service.QueryAvailablePerfMetric(availableMetrics).returnval ?? new isv.PerfMetricId[0]).ToList().ConvertAll(metricId => VMwareAutoMapperProfile.Mapper.Map<VMware.Interfaces.Contracts.Generated.PerfMetricId>(metricId));
         }
 
         private List<isv.PerfEntityMetricBase> GetPerfInfo(List<VMware.Interfaces.Contracts.Generated.PerfQuerySpec> perfQuerySpec)
@@ -110,14 +110,14 @@ namespace VMware.VSphere.Management.Operations
             });
 
             // perfResult stays null only if QueryPerf returned null, because a call that keeps
-            // failing throws out of Execute. Callers then get null from this method, and
-            // GetPerformanceData would fail when it calls ConvertAll on it.
+            // failing throws out of Execute. That, like a response with no result entries, gives
+            // an empty list.
             if (perfResult == null)
             {
-                return null;
+                return new List<isv.PerfEntityMetricBase>();
             }
 
-            return perfResult.returnval.ToList();
+            return perfResult.returnval?.ToList() ?? new List<isv.PerfEntityMetricBase>();
         }
 
         private List<isv.PerfCounterInfo> GetPerfCounterInfo(List<int> levels)
